@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using MELTETIX.Util;
 using MELTETIX.Drivers;
+using Type = System.Type;
 
 namespace MELTETIX.FirmwareUpdater
 {
@@ -69,7 +70,7 @@ namespace MELTETIX.FirmwareUpdater
 			List<Driver> lst = new List<Driver>();
 			try
 			{
-				NIUSBTMC.FindResource(ref lst);
+				NFUSBTMC.FindResource(ref lst);
 			}
 			catch (DllNotFoundException)
 			{

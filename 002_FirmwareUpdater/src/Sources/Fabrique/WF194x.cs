@@ -6,6 +6,7 @@ using System.Text;
 using System.Xml;
 using System.Windows.Forms;
 using System.Threading;
+using MELTETIX.Util;
 
 namespace MELTETIX.FirmwareUpdater
 {

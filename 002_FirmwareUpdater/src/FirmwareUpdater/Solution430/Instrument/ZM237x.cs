@@ -14,7 +14,7 @@ namespace MELTETIX.FirmwareUpdater
 {
 	public class ZM237x : Instrument
 	{
-		public ZM237x(MELTETIX.Drivers.Driver drv, XmlNode ctx)
+		public ZM237x(MELTETIX.Driver drv, XmlNode ctx)
 			: base(drv, ctx)
 		{
 			Factory();

@@ -45,7 +45,7 @@ namespace MELTETIX.FirmwareUpdater
             //***************************************************************************
             public override void Run()
             {
-                IDN.Split(m_Instrument.IDN(), ref m_IDN);
+                Util.IDN.Split(m_Instrument.IDN(), ref m_IDN);
 
                 NotifyRunEvent(0, string.Format("From: {0}", m_IDN.Text));
                 NotifyRunEvent(0, string.Format("To  : {0}", m_Instrument.NewestVersion()));

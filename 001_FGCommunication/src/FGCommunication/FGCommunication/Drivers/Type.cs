@@ -1,0 +1,8 @@
+namespace MELTETIX.Drivers
+{
+  public enum Type
+  {
+    Unknown,
+    Usb,
+  }
+}
