@@ -58,7 +58,7 @@ namespace MELTETIX.Drivers.NFUSBTMCLib
             // パス名設定
             Win32.SetupDiGetDeviceInterfaceDetail(hDevInfos, ref interfaceDatum, pbuf, requiredSize, ref requiredSize, IntPtr.Zero);
             // パス名取得
-            IntPtr pPath = new IntPtr(pbuf.ToInt32() + 4);
+            IntPtr pPath = new IntPtr(pbuf.ToInt64() + 4);
             devices.Add(Marshal.PtrToStringAuto(pPath));
             // メモリ解放
             Marshal.FreeHGlobal(pbuf);
