@@ -6,13 +6,14 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
+using MELTETIX.FirmwareUpdater;
 using View = MELTETIX.FirmwareUpdater.View;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// A working folder with a configuration (the shipped one, edited by the test) and the stand-in's instrument list,
-/// and the program's window running in it as Program.Main runs it.
+/// in which the program's window runs as Program.Main runs it, or an update runs as the window starts it.
 public sealed class Bench : IDisposable
 {
 	public readonly string Dir = Path.Combine(Path.GetTempPath(), "fg400-" + Guid.NewGuid().ToString("N"));
@@ -32,13 +33,13 @@ public sealed class Bench : IDisposable
 		Environment.CurrentDirectory = Dir;
 	}
 
-	public static System.Action<XmlDocument> Version(string model, string image = null, string from = null)
+	public static System.Action<XmlDocument> Version(string model, string image, string from = null)
 	{
 		return doc =>
 		{
 			XmlElement version = (XmlElement)doc.SelectSingleNode(string.Format("//Instrument[@Name='{0}']/Version", model));
 			if (from != null) { version.SetAttribute("From", from); }
-			if (image != null) { version.AppendChild(doc.CreateElement("Image")).InnerText = image; }
+			version.AppendChild(doc.CreateElement("Image")).InnerText = image;
 		};
 	}
 
@@ -68,32 +69,43 @@ public sealed class Bench : IDisposable
 
 	public string Log { get { return Ui(() => Find("c_Log").Text); } }
 
-	/// Selects the instrument and presses Update; returns the text of each message box the update shows, closing it as a person would.
-	public List<string> Update(string node)
+	/// Updates the instrument as View does: found by the configuration, started by the Controller.
+	/// Returns what the listener logged and each message box the update shows, closed as a person would.
+	public List<string> Update(string model)
 	{
-		Ui(() =>
-		{
-			TreeView tree = (TreeView)Find("c_ResourceTree");
-			tree.SelectedNode = tree.Nodes.Cast<TreeNode>().SelectMany(s => s.Nodes.Cast<TreeNode>()).First(n => n.Text == node);
-			((Button)Find("c_Update")).PerformClick();
-			return 0;
-		});
-		List<string> shown = new List<string>();
+		Configuration cfg = new Configuration();
+		cfg.Load();
+		Instrument obj = cfg.FindResource().Single(i => i.ProductName == model);
+		Listener log = new Listener();
+		Controller ctrl = new Controller();
+		ctrl.Setup(log);
+		ctrl.Start(obj);
 		DateTime until = DateTime.Now.AddSeconds(60);
-		while (DateTime.Now < until)
+		while (!log.Completed.WaitOne(100) && DateTime.Now < until)
 		{
-			Thread.Sleep(200);
-			Form box = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != m_View && f.Visible));
+			Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible);
 			if (box != null)
 			{
 				FieldInfo text = box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-				shown.Add((string)text.GetValue(box));
+				lock (log.Lines) { log.Lines.Add("box: " + text.GetValue(box)); }
 				box.Invoke((MethodInvoker)(() => box.Close()));
-				continue;
+				while (box.Visible) { Thread.Sleep(10); }
 			}
-			if (shown.Count > 0 && Ui(() => Find("c_Update").Enabled)) { break; }
 		}
-		return shown;
+		Thread.Sleep(200); // the last progress events may still be on their way
+		return log.Lines;
+	}
+
+	class Listener : IControllerListener
+	{
+		public readonly List<string> Lines = new List<string>();
+		public readonly ManualResetEvent Completed = new ManualResetEvent(false);
+		public void ControllerProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
+		{
+			MELTETIX.FirmwareUpdater.Action.EventArgs arg = e.UserState as MELTETIX.FirmwareUpdater.Action.EventArgs;
+			if (arg != null && arg.Code == MELTETIX.FirmwareUpdater.Action.Event.Exit) { lock (Lines) { Lines.Add("<< " + arg); } }
+		}
+		public void ControllerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) { Completed.Set(); }
 	}
 
 	public void Dispose()
