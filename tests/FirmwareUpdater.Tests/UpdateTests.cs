@@ -55,6 +55,18 @@ public class UpdateTests
 	}
 
 	[Fact]
+	public void TheSameRomFileServesOneUpdateAfterAnother()
+	{
+		string[] devices = { "0D4A 0030 A1 WF1947 1.10 NF Corporation", "0D4A 0031 B1 WF1948 1.10 NF Corporation" };
+		using (Bench bench = new Bench(devices, doc => { Bench.Version("WF1947", "firmware.rom")(doc); Bench.Version("WF1948", "firmware.rom")(doc); }))
+		{
+			File.WriteAllBytes(Path.Combine(bench.Dir, "firmware.rom"), Rom(100));
+			Assert.Contains("<< " + Success, bench.Update("WF1947"));
+			Assert.Contains("<< " + Success, bench.Update("WF1948"));
+		}
+	}
+
+	[Fact]
 	public void CheckAbortsWhenUpToDateOrNotUpdatableFromTheCurrentVersion()
 	{
 		Assert.Equal(new[] { "box: Already up to date." }, Update("0D4A 0034 A1 WF1973 1.40 NF Corporation", "WF1973", Rom(100)));

@@ -169,7 +169,7 @@ namespace MELTETIX.FirmwareUpdater
             private byte[] GetRomImage(string fname)
             {
                 FileInfo fi = new FileInfo(fname);
-                BinaryReader bin = new BinaryReader(fi.Open(FileMode.Open, FileAccess.Read));
+                using (BinaryReader bin = new BinaryReader(fi.Open(FileMode.Open, FileAccess.Read)))
                 return bin.ReadBytes((int)fi.Length);
             }
         }
