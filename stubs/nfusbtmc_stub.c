@@ -45,7 +45,7 @@ struct device {
   unsigned char *msg; size_t msg_len, msg_cap;       /* bulk-out message being received, up to EOM */
   char answer[1024]; size_t answer_len;               /* bulk-in data waiting to be read */
   unsigned char *rd_buf; size_t rd_size; OVERLAPPED *rd_ov;    /* pending bulk-in read */
-  unsigned char *int_buf; int int_size; OVERLAPPED *int_ov;    /* pending interrupt-in request */
+  unsigned char *int_buf; OVERLAPPED *int_ov;                 /* pending interrupt-in request */
   int notify_pending; unsigned char notify_stb, tag;
   int maint_enable, maint_cond;                       /* ZM237x maintenance register */
   int ques_event, ques_enable, ques_ptr;              /* questionable status register */
@@ -448,7 +448,7 @@ int DeviceIoControl(intptr_t h, uint32_t code, void *in, int in_size, void *out,
     if (ov) complete(ov, out_size);
     break;
   case 2293784: /* interrupt-in: pends until a notification */
-    d->int_buf = out; d->int_size = out_size; d->int_ov = ov;
+    d->int_buf = out; d->int_ov = ov;
     begin(ov);
     if (d->notify_pending) {
       d->notify_pending = 0;
