@@ -165,6 +165,16 @@ static void deliver_answer(struct device *d)
   complete(ov, n);
 }
 
+static void deliver_notification(struct device *d)
+{
+  if (!d->int_ov || !d->notify_pending) return;
+  d->int_buf[0] = d->notify_stb;
+  d->notify_pending = 0;
+  OVERLAPPED *ov = d->int_ov;
+  d->int_ov = NULL;
+  complete(ov, 1);
+}
+
 static void answer(struct device *d, const char *fmt, ...)
 {
   char text[256];
@@ -450,24 +460,16 @@ int DeviceIoControl(intptr_t h, uint32_t code, void *in, int in_size, void *out,
   case 2293784: /* interrupt-in: pends until a notification */
     d->int_buf = out; d->int_ov = ov;
     begin(ov);
-    if (d->notify_pending) {
-      d->notify_pending = 0;
-      ((unsigned char *)out)[0] = d->notify_stb;
-      d->int_ov = NULL;
-      complete(ov, 1);
-    } else ok = pending();
+    deliver_notification(d);
+    if (ov->Internal == STATUS_PENDING) ok = pending();
     break;
   case 2293788: /* READ_STATUS_BYTE: the tag now, the status byte through interrupt-in */
     d->tag = d->tag >= 127 ? 2 : d->tag + 1;
     if (out_size > 0) ((unsigned char *)out)[0] = d->tag;
     if (returned) *returned = out_size;
     d->notify_stb = (unsigned char)status_byte(d);
-    if (d->int_ov) {
-      ((unsigned char *)d->int_buf)[0] = d->notify_stb;
-      OVERLAPPED *iov = d->int_ov;
-      d->int_ov = NULL;
-      complete(iov, 1);
-    } else d->notify_pending = 1;
+    d->notify_pending = 1;
+    deliver_notification(d);
     break;
   case 2293796: /* REN */
     break;
