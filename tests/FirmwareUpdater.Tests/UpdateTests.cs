@@ -30,15 +30,17 @@ public class UpdateTests
 	}
 
 	[Theory]
-	[InlineData("0D4A 0010 A1 ZM2371 2.00 NF Corporation", "ZM2371")]
-	[InlineData("0D4A 0020 A1 EC1000SA 1.20 NF Corporation", "EC1000SA")]
-	[InlineData("0D4A 0021 A1 EC750SA 1.20 NF Corporation", "EC750SA")]
-	[InlineData("0D4A 0031 A1 WF1948 1.10 NF Corporation", "WF1948")]
-	[InlineData("0D4A 0033 A1 WF1968 1.40 NF Corporation", "WF1968")]
-	[InlineData("1706 0104 A1 WF4918 1.30 ODM Instruments", "WF4918")]
-	public void EachFamilyWritesTheRom(string device, string model)
+	[InlineData("0D4A 0010 A1 ZM2371 2.00 NF Corporation", "ZM2371", 3 * 8192)]
+	[InlineData("0D4A 0020 A1 EC1000SA 1.20 NF Corporation", "EC1000SA", 3 * 8192)]
+	[InlineData("0D4A 0020 A1 EC1000SA 1.20 NF Corporation", "EC1000SA", 2 * 8192 + 100)] // the last piece is shorter
+	[InlineData("0D4A 0021 A1 EC750SA 1.20 NF Corporation", "EC750SA", 3 * 8192)]
+	[InlineData("0D4A 0021 A1 EC750SA 1.20 NF Corporation", "EC750SA", 100)]
+	[InlineData("0D4A 0031 A1 WF1948 1.10 NF Corporation", "WF1948", 3 * 8192)]
+	[InlineData("0D4A 0033 A1 WF1968 1.40 NF Corporation", "WF1968", 3 * 8192)]
+	[InlineData("1706 0104 A1 WF4918 1.30 ODM Instruments", "WF4918", 3 * 8192)]
+	public void EachFamilyWritesTheRom(string device, string model, int size)
 	{
-		List<string> log = Update(device, model, Rom(3 * 8192));
+		List<string> log = Update(device, model, Rom(size));
 		Assert.Contains("<< " + Success, log);
 		Assert.Contains("box: " + Success + "\r\nRESTART", log);
 	}

@@ -149,11 +149,12 @@ namespace MELTETIX.FirmwareUpdater
                 NotifyRunEvent(0);
                 int cnt = 0;
                 while (cnt < buf.Length) {
-                    byte[] cmd = Encoding.ASCII.GetBytes(String.Format(":DIAG:DATA:UPDATE #{0}{1}", val_size.ToString().Length, val_size));
+                    int size = Math.Min(val_size, buf.Length - cnt);
+                    byte[] cmd = Encoding.ASCII.GetBytes(String.Format(":DIAG:DATA:UPDATE #{0}{1}", size.ToString().Length, size));
                     int s_cnt = cmd.Length;
 
-                    Array.Resize<byte>(ref cmd, cmd.Length + val_size + 1);
-                    Array.Copy(buf, cnt, cmd, s_cnt, val_size);
+                    Array.Resize<byte>(ref cmd, cmd.Length + size + 1);
+                    Array.Copy(buf, cnt, cmd, s_cnt, size);
                     cmd[cmd.Length - 1] = BitConverter.GetBytes('\n')[0];
 
                     m_Instrument.Driver.Write(cmd);
