@@ -20,6 +20,8 @@ public sealed class Bench : IDisposable
 	readonly string m_Home = Environment.CurrentDirectory;
 	View m_View;
 	Thread m_Ui;
+	/// The text of each message box shown while the window opened
+	public readonly List<string> Boxes = new List<string>();
 
 	public Bench(string[] devices, System.Action<XmlDocument> edit = null)
 	{
@@ -54,7 +56,25 @@ public sealed class Bench : IDisposable
 		});
 		m_Ui.SetApartmentState(ApartmentState.STA);
 		m_Ui.Start();
-		Assert.True(shown.WaitOne(30000), "the window did not open");
+		DateTime until = DateTime.Now.AddSeconds(30);
+		while (!shown.WaitOne(100) && DateTime.Now < until)
+		{
+			string text = CloseBox();
+			if (text != null) { Boxes.Add(text); }
+		}
+		Assert.True(shown.WaitOne(0), "the window did not open");
+	}
+
+	/// Closes the message box on screen, if one is, as a person would, and returns its text
+	static string CloseBox()
+	{
+		Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !(f is View));
+		if (box == null) { return null; }
+		FieldInfo text = box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+		string result = (string)text.GetValue(box);
+		box.Invoke((MethodInvoker)(() => box.Close()));
+		while (box.Visible) { Thread.Sleep(10); }
+		return result;
 	}
 
 	T Ui<T>(Func<T> f) { return (T)m_View.Invoke(f); }
@@ -68,6 +88,8 @@ public sealed class Bench : IDisposable
 	}
 
 	public string Log { get { return Ui(() => Find("c_Log").Text); } }
+
+	public string Clock { get { return Ui(() => ((StatusStrip)Find("MStatusBar")).Items[0].Text); } }
 
 	/// Updates the instrument as View does: found by the configuration, started by the Controller.
 	/// Returns what the listener logged and each message box the update shows, closed as a person would.
@@ -83,13 +105,10 @@ public sealed class Bench : IDisposable
 		DateTime until = DateTime.Now.AddSeconds(60);
 		while (!log.Completed.WaitOne(100) && DateTime.Now < until)
 		{
-			Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible);
-			if (box != null)
+			string text = CloseBox();
+			if (text != null)
 			{
-				FieldInfo text = box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-				lock (log.Lines) { log.Lines.Add("box: " + text.GetValue(box)); }
-				box.Invoke((MethodInvoker)(() => box.Close()));
-				while (box.Visible) { Thread.Sleep(10); }
+				lock (log.Lines) { log.Lines.Add("box: " + text); }
 			}
 		}
 		Thread.Sleep(200); // the last progress events may still be on their way

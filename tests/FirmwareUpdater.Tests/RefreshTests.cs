@@ -1,3 +1,5 @@
+using System.IO;
+using System.Threading;
 using MELTETIX.Util;
 using Xunit;
 
@@ -22,6 +24,19 @@ public class RefreshTests
 			bench.Start();
 			Assert.Equal(new[] { "ZM/ZM2371 - A1", "FG/WF1973 - B1", "FG/WF1974 - B2", "FG/WF4917 - C1", "EC/EC1000SA - D1" }, bench.Tree());
 			Assert.StartsWith("Product: FG400 Firmware Updater", bench.Log);
+		}
+	}
+
+	[Fact]
+	public void AStartWithoutTheConfigurationSaysWhyAndTheClockStillRuns()
+	{
+		using (Bench bench = new Bench(new string[0]))
+		{
+			File.Delete(Path.Combine(bench.Dir, "FG400.FirmwareUpdate.Configuration.xml"));
+			bench.Start();
+			Assert.Contains("FG400.FirmwareUpdate.Configuration.xml", Assert.Single(bench.Boxes));
+			Thread.Sleep(1000);
+			Assert.NotEqual("", bench.Clock);
 		}
 	}
 }

@@ -53,14 +53,15 @@ namespace MELTETIX.FirmwareUpdater
 		{
 			try
 			{
-				m_Configuration.Load();
-				RefreshResourceTree();
 				m_Controller.Setup(this);
 				TMonitor.Enabled = true;
+				m_Configuration.Load();
+				RefreshResourceTree();
 				this.Text = m_Configuration.Title == null ? this.Text : m_Configuration.Title;
 			}
-			catch (System.Exception)
+			catch (System.Exception exp)
 			{
+				MessageBox.Show(exp.Message);
 			}
 		}
 
@@ -132,24 +133,33 @@ namespace MELTETIX.FirmwareUpdater
 			List<Instrument> o = m_Configuration.FindResource();
 			foreach (Instrument obj in o)
 			{
-				obj.Open();
-				IDN idn = new MELTETIX.Util.IDN(obj.IDN());
-				if (idn.ProductName.Equals(obj.ProductName))
+				try
 				{
-					string SeriesName = obj.SeriesName;
-					TreeNode nd = new TreeNode(string.Format("{0} - {1}", obj.ProductName, obj.SerialNo));
-					if(c_ResourceTree.Nodes.ContainsKey(SeriesName))
+					obj.Open();
+					IDN idn = new MELTETIX.Util.IDN(obj.IDN());
+					if (idn.ProductName.Equals(obj.ProductName))
 					{
-						c_ResourceTree.Nodes.Find(SeriesName, false)[0].Nodes.Add(nd);
-						nd.Tag = obj;
-					}
-					else
-					{
-						c_ResourceTree.Nodes.Add(SeriesName,SeriesName).Nodes.Add(nd);
-						nd.Tag = obj;
+						string SeriesName = obj.SeriesName;
+						TreeNode nd = new TreeNode(string.Format("{0} - {1}", obj.ProductName, obj.SerialNo));
+						if(c_ResourceTree.Nodes.ContainsKey(SeriesName))
+						{
+							c_ResourceTree.Nodes.Find(SeriesName, false)[0].Nodes.Add(nd);
+							nd.Tag = obj;
+						}
+						else
+						{
+							c_ResourceTree.Nodes.Add(SeriesName,SeriesName).Nodes.Add(nd);
+							nd.Tag = obj;
+						}
 					}
 				}
-				obj.Close();
+				catch (System.Exception)
+				{
+				}
+				finally
+				{
+					obj.Close();
+				}
 			}
 			c_ResourceTree.ExpandAll();
 		}
