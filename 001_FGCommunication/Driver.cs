@@ -62,7 +62,7 @@ namespace MELTETIX
     public abstract void Write(byte[] val);
     public abstract string Read();
     public abstract string Query(string val);
-    public abstract int ReadStatuByte();
+    public abstract int ReadStatusByte();
 
     public Driver(string name, Drivers.Type type)
     {

@@ -206,7 +206,7 @@ namespace MELTETIX.FirmwareUpdater
                 int stb;
                 while (true)
                 {
-                    stb = m_Instrument.Driver.ReadStatuByte();
+                    stb = m_Instrument.Driver.ReadStatusByte();
                     if ((stb & 8) == 8) // ERROR
                     {
                         NotifyRunEvent(100);

@@ -225,7 +225,7 @@ namespace MELTETIX.FirmwareUpdater
                 int ret;
                 while (true)
                 {
-                    ret = m_Instrument.Driver.ReadStatuByte();
+                    ret = m_Instrument.Driver.ReadStatusByte();
                     if ((ret & (int)OPER.FLASH_ERROR) == (int)OPER.FLASH_ERROR)
                     {
                         NotifyRunEvent(100);

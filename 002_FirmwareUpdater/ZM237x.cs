@@ -154,7 +154,7 @@ namespace MELTETIX.FirmwareUpdater
 				int progress =0;
 				while (true)
 				{
-					int stb = m_Instrument.Driver.ReadStatuByte();
+					int stb = m_Instrument.Driver.ReadStatusByte();
 					if ((stb & 0x04) != 0)
 					{
 						NotifyRunEvent(100);

@@ -164,7 +164,7 @@ namespace MELTETIX.Drivers
       return Read();
     }
 
-    public override unsafe int ReadStatuByte()
+    public override unsafe int ReadStatusByte()
     {
       /*
           関数説明：READ_STATUS_BYTEで要求したRESPONSE_READ_SYTBイベントログを取得します。

@@ -27,14 +27,14 @@ public class DriverTests
 			{
 				Assert.Equal("NF Corporation,ZM2371,A1,2.00\n", drv.Query("*IDN?" + new string(' ', 3000)));
 				drv.Write(":DIAGnostic:STATus:MAINTenance:ENABle 65535");
-				Assert.Equal(0, drv.ReadStatuByte() & 0x04);
+				Assert.Equal(0, drv.ReadStatusByte() & 0x04);
 				byte[] image = new byte[2500];
 				new Random(1).NextBytes(image);
 				byte[] msg = Encoding.ASCII.GetBytes(":DIAGnostic:DATA:UPDate #42500");
 				Array.Resize(ref msg, msg.Length + image.Length);
 				image.CopyTo(msg, msg.Length - image.Length);
 				drv.Write(msg);
-				Assert.Equal(0x04, drv.ReadStatuByte() & 0x04);
+				Assert.Equal(0x04, drv.ReadStatusByte() & 0x04);
 				Assert.Equal("256\n", drv.Query(":DIAGnostic:STATus:MAINTenance:CONDition?"));
 			}
 			finally
