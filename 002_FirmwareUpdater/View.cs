@@ -22,7 +22,7 @@ namespace MELTETIX.FirmwareUpdater
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.MenuStrip MMain;
 		private System.Windows.Forms.ToolStripMenuItem MMainFile;
-		private System.Windows.Forms.ToolStripMenuItem MMainFleExit;
+		private System.Windows.Forms.ToolStripMenuItem MMainFileExit;
 		private System.Windows.Forms.ToolStripMenuItem MMainHelp;
 		private System.Windows.Forms.ToolStripMenuItem MMainHelpAbout;
 		private System.Windows.Forms.StatusStrip MStatusBar;
@@ -82,7 +82,7 @@ namespace MELTETIX.FirmwareUpdater
 		{
 			try
 			{
-				if (MMainFleExit == sender)
+				if (MMainFileExit == sender)
 				{
 					Application.Exit();
 				}
@@ -210,7 +210,7 @@ namespace MELTETIX.FirmwareUpdater
 			this.components = new System.ComponentModel.Container();
 			this.MMain = new System.Windows.Forms.MenuStrip();
 			this.MMainFile = new System.Windows.Forms.ToolStripMenuItem();
-			this.MMainFleExit = new System.Windows.Forms.ToolStripMenuItem();
+			this.MMainFileExit = new System.Windows.Forms.ToolStripMenuItem();
 			this.MMainView = new System.Windows.Forms.ToolStripMenuItem();
 			this.MMainViewRefresh = new System.Windows.Forms.ToolStripMenuItem();
 			this.MMainOption = new System.Windows.Forms.ToolStripMenuItem();
@@ -250,18 +250,18 @@ namespace MELTETIX.FirmwareUpdater
 			// MMainFile
 			// 
 			this.MMainFile.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
-				this.MMainFleExit});
+				this.MMainFileExit});
 			this.MMainFile.Name = "MMainFile";
 			this.MMainFile.Size = new System.Drawing.Size(40, 22);
 			this.MMainFile.Text = "&File";
 			// 
-			// MMainFleExit
+			// MMainFileExit
 			// 
-			this.MMainFleExit.Name = "MMainFleExit";
-			this.MMainFleExit.ShortcutKeys = ((System.Windows.Forms.Keys)((System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.X)));
-			this.MMainFleExit.Size = new System.Drawing.Size(145, 22);
-			this.MMainFleExit.Text = "E&xit";
-			this.MMainFleExit.Click += new System.EventHandler(this.MenuHandler);
+			this.MMainFileExit.Name = "MMainFileExit";
+			this.MMainFileExit.ShortcutKeys = ((System.Windows.Forms.Keys)((System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.X)));
+			this.MMainFileExit.Size = new System.Drawing.Size(145, 22);
+			this.MMainFileExit.Text = "E&xit";
+			this.MMainFileExit.Click += new System.EventHandler(this.MenuHandler);
 			// 
 			// MMainView
 			// 
