@@ -238,11 +238,11 @@ namespace MELTETIX.FirmwareUpdater
                 {
                     int res = Convert.ToInt32(msg);
 
-                    if (((2) == (res & 2)))
+                    if ((res & (int)OPER.UPD_COMPLETE) == (int)OPER.UPD_COMPLETE)
                         m_Result = Resources.MSG_UPDATE_SUCCESS;
-                    else if (((4) == (res & (4))))
+                    else if ((res & (int)OPER.SUMCHECK_ERROR) == (int)OPER.SUMCHECK_ERROR)
                         m_Result = Resources.MSG_UPDATE_CHECKSUM_ERR;
-                    else if (((8) == (res & (8))))
+                    else if ((res & (int)OPER.FLASH_ERROR) == (int)OPER.FLASH_ERROR)
                         m_Result = Resources.MSG_UPDATE_WRITE_ERR;
 
                     return;
