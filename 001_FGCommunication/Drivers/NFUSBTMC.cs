@@ -172,30 +172,23 @@ namespace MELTETIX.Drivers
           \retval StatusByteの値
           \attention なし
       */
-      try
+      m_ReadStatusByteSync.Reset();
+      Drivers.NFUSBTMCLib.RESPONSE_READ_STB tRequest;
+      int ret = 0;
+      // Read_Status_Byte要求
+      if (!Win32.DeviceIoControl(new IntPtr(m_Handle), 2293788,
+        null, 0, &tRequest, Marshal.SizeOf(tRequest), &ret, null))
       {
-        m_ReadStatusByteSync.Reset();
-        Drivers.NFUSBTMCLib.RESPONSE_READ_STB tRequest;
-        int ret = 0;
-        // Read_Status_Byte要求
-        if (!Win32.DeviceIoControl(new IntPtr(m_Handle), 2293788,
-          null, 0, &tRequest, Marshal.SizeOf(tRequest), &ret, null))
-        {
-          throw new Win32Exception("ReadStatusByte"); //READ_STATUS_BYTE要求失敗
-        }
-        if (ret == Marshal.SizeOf(tRequest))
-        {
-          // Read_Status_Byte応答
-          if (!m_ReadStatusByteSync.Wait(tRequest, Timeouts))
-          {
-            // 応答がない場合
-            throw new TimeoutException();
-          }
-        }
+        throw new Win32Exception("ReadStatusByte"); //READ_STATUS_BYTE要求失敗
       }
-      catch (TimeoutException e)
+      if (ret == Marshal.SizeOf(tRequest))
       {
-        throw e;
+        // Read_Status_Byte応答
+        if (!m_ReadStatusByteSync.Wait(tRequest, Timeouts))
+        {
+          // 応答がない場合
+          throw new TimeoutException();
+        }
       }
       return m_ReadStatusByteSync.Value;
     }
@@ -213,19 +206,12 @@ namespace MELTETIX.Drivers
 
     private unsafe void ControlRen(bool isAssert)
     {
-      try
+      INITATE_CLEAR tRequest;
+      tRequest.bAssert = Convert.ToByte(isAssert ? 1 : 0);
+      int ret = 0;
+      if (!Win32.DeviceIoControl(new IntPtr(m_Handle), 2293796, &tRequest, Marshal.SizeOf(tRequest), null, 0, &ret, null))
       {
-        INITATE_CLEAR tRequest;
-        tRequest.bAssert = Convert.ToByte(isAssert ? 1 : 0);
-        int ret = 0;
-        if (!Win32.DeviceIoControl(new IntPtr(m_Handle), 2293796, (void*)&tRequest, Marshal.SizeOf(tRequest), null, 0, &ret, null))
-        {
-          throw new Win32Exception("ControlRen"); //GPIB-USB-HS制御線[REN]への操作に失敗
-        }
-      }
-      catch (TimeoutException e)
-      {
-        throw e;
+        throw new Win32Exception("ControlRen"); //GPIB-USB-HS制御線[REN]への操作に失敗
       }
     }
 

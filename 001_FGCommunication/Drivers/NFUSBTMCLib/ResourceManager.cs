@@ -37,39 +37,32 @@ namespace MELTETIX.Drivers.NFUSBTMCLib
       Win32.SP_DEVICE_INTERFACE_DATA interfaceDatum = new Win32.SP_DEVICE_INTERFACE_DATA();
       bool quit = false, res = false;
       int i = 0;
-      try
+      hDevInfos = Win32.SetupDiGetClassDevs(ref guidUsbTmc, null, 0, Win32.DIGCF_DEVICEINTERFACE | Win32.DIGCF_PRESENT);
+      do
       {
-        hDevInfos = Win32.SetupDiGetClassDevs(ref guidUsbTmc, null, 0, Win32.DIGCF_DEVICEINTERFACE | Win32.DIGCF_PRESENT);
-        do
+        interfaceDatum.cbSize = Marshal.SizeOf(interfaceDatum);
+        res = Win32.SetupDiEnumDeviceInterfaces(hDevInfos, 0, ref guidUsbTmc, i, ref interfaceDatum);
+        if (!res)
         {
-          interfaceDatum.cbSize = Marshal.SizeOf(interfaceDatum);
-          res = Win32.SetupDiEnumDeviceInterfaces(hDevInfos, 0, ref guidUsbTmc, i, ref interfaceDatum);
-          if (!res)
-          {
-            quit = true;
-          }
-          else
-          {
-            // パス名の必要なバッファサイズを取得
-            Win32.SetupDiGetDeviceInterfaceDetail(hDevInfos, ref interfaceDatum, IntPtr.Zero, 0, ref requiredSize, IntPtr.Zero);
-            // パス名フルサイズ：4byte＋パス名サイズ
-            pbuf = Marshal.AllocHGlobal(requiredSize);
-            Marshal.WriteInt32(pbuf, 4 + Marshal.SystemDefaultCharSize);
-            // パス名設定
-            Win32.SetupDiGetDeviceInterfaceDetail(hDevInfos, ref interfaceDatum, pbuf, requiredSize, ref requiredSize, IntPtr.Zero);
-            // パス名取得
-            IntPtr pPath = new IntPtr(pbuf.ToInt64() + 4);
-            devices.Add(Marshal.PtrToStringAuto(pPath));
-            // メモリ解放
-            Marshal.FreeHGlobal(pbuf);
-          }
-          i++;
-        } while (!quit);
-      }
-      catch (Exception e)
-      {
-        throw e;
-      }
+          quit = true;
+        }
+        else
+        {
+          // パス名の必要なバッファサイズを取得
+          Win32.SetupDiGetDeviceInterfaceDetail(hDevInfos, ref interfaceDatum, IntPtr.Zero, 0, ref requiredSize, IntPtr.Zero);
+          // パス名フルサイズ：4byte＋パス名サイズ
+          pbuf = Marshal.AllocHGlobal(requiredSize);
+          Marshal.WriteInt32(pbuf, 4 + Marshal.SystemDefaultCharSize);
+          // パス名設定
+          Win32.SetupDiGetDeviceInterfaceDetail(hDevInfos, ref interfaceDatum, pbuf, requiredSize, ref requiredSize, IntPtr.Zero);
+          // パス名取得
+          IntPtr pPath = new IntPtr(pbuf.ToInt64() + 4);
+          devices.Add(Marshal.PtrToStringAuto(pPath));
+          // メモリ解放
+          Marshal.FreeHGlobal(pbuf);
+        }
+        i++;
+      } while (!quit);
 
       return devices.ToArray();
     }
