@@ -50,7 +50,7 @@ namespace MELTETIX.FirmwareUpdater
 			catch (Action.AbortException exp)
 			{
 				MessageBox.Show(exp.Message);
-				worker.ReportProgress(0, (Object)exp);
+				worker.ReportProgress(0, exp);
 			}
 			catch (Exception exp)
 			{

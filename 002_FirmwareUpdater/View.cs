@@ -130,8 +130,7 @@ namespace MELTETIX.FirmwareUpdater
 		private void RefreshResourceTree()
 		{
 			c_ResourceTree.Nodes.Clear();
-			List<Instrument> o = m_Configuration.FindResource();
-			foreach (Instrument obj in o)
+			foreach (Instrument obj in m_Configuration.FindResource())
 			{
 				try
 				{
@@ -173,8 +172,7 @@ namespace MELTETIX.FirmwareUpdater
 				if (e.UserState is Action.EventArgs)
 				{
 					Action.EventArgs arg = (Action.EventArgs)e.UserState;
-					Action.Event code = arg.Code;
-					switch (code)
+					switch (arg.Code)
 					{
 						case Action.Event.Entry	: m_Log.WriteLine(); m_Log.WriteLine(">> {0}", arg.ToString()); break;
 						case Action.Event.Run		: if (arg.ToString() != null) { m_Log.WriteLine(" {0}", arg.ToString()); } break;
