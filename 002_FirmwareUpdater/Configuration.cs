@@ -81,10 +81,10 @@ namespace MELTETIX.FirmwareUpdater
 		private Instrument CreateInstance(Driver drv, XmlNode n)
 		{
 			Instrument obj = null;
-			Type TArg = m_Instruments[n.Attributes["Name"].Value];
-			if (TArg != null)
+			Type type = m_Instruments[n.Attributes["Name"].Value];
+			if (type != null)
 			{
-				obj = (Instrument)Activator.CreateInstance(TArg, new object[] { drv, n });
+				obj = (Instrument)Activator.CreateInstance(type, new object[] { drv, n });
 			}
 			return obj;
 		}

@@ -35,12 +35,12 @@ namespace MELTETIX.FirmwareUpdater
 		{
 			get
 			{
-				string a = "";
-				if (MELTETIX.Util.Product.ZM2371.ID == this.Driver.ProductID) { a = MELTETIX.Util.Product.ZM2371.Name; }
-				else if (MELTETIX.Util.Product.ZM2372.ID == this.Driver.ProductID) { a = MELTETIX.Util.Product.ZM2372.Name; }
-				else if (MELTETIX.Util.Product.ZM2375.ID == this.Driver.ProductID) { a = MELTETIX.Util.Product.ZM2375.Name; }
-				else if (MELTETIX.Util.Product.ZM2376.ID == this.Driver.ProductID) { a = MELTETIX.Util.Product.ZM2376.Name; }
-				return a;
+				string result = "";
+				if (MELTETIX.Util.Product.ZM2371.ID == this.Driver.ProductID) { result = MELTETIX.Util.Product.ZM2371.Name; }
+				else if (MELTETIX.Util.Product.ZM2372.ID == this.Driver.ProductID) { result = MELTETIX.Util.Product.ZM2372.Name; }
+				else if (MELTETIX.Util.Product.ZM2375.ID == this.Driver.ProductID) { result = MELTETIX.Util.Product.ZM2375.Name; }
+				else if (MELTETIX.Util.Product.ZM2376.ID == this.Driver.ProductID) { result = MELTETIX.Util.Product.ZM2376.Name; }
+				return result;
 			}
 		}
 
@@ -131,11 +131,11 @@ namespace MELTETIX.FirmwareUpdater
 
 			private void Write(byte[] rom)
 			{
-				byte[] bnr = Encoding.ASCII.GetBytes(string.Format(":DIAGnostic:DATA:UPDate #{0}{1}", rom.Length.ToString().Length, rom.Length));
-				int cnt = bnr.Length;
-				Array.Resize<byte>(ref bnr, bnr.Length + rom.Length);
-				Array.Copy(rom, 0, bnr, cnt, rom.Length);
-				m_Instrument.Driver.Write(bnr);
+				byte[] cmd = Encoding.ASCII.GetBytes(string.Format(":DIAGnostic:DATA:UPDate #{0}{1}", rom.Length.ToString().Length, rom.Length));
+				int cnt = cmd.Length;
+				Array.Resize<byte>(ref cmd, cmd.Length + rom.Length);
+				Array.Copy(rom, 0, cmd, cnt, rom.Length);
+				m_Instrument.Driver.Write(cmd);
 			}
 		}
 
