@@ -11,10 +11,10 @@ namespace MELTETIX.FirmwareUpdater
         protected BackgroundWorker m_Worker;
         protected string m_Result = FirmwareUpdater.Properties.Resources.MSG_OK;
 
-        public Action(string name, Instrument ctrl)
+        public Action(string name, Instrument instrument)
         {
             Name = name;
-            m_Instrument = ctrl;
+            m_Instrument = instrument;
         }
 
         virtual public void Entry(BackgroundWorker worker)

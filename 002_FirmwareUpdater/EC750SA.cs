@@ -79,7 +79,7 @@ namespace MELTETIX.FirmwareUpdater
         {
             private Util.IDN m_IDN = new Util.IDN();
 
-            public Check(Instrument ctrl) : base(Properties.Resources.ACTION_LABEL_VERIFY_CURRENT_VERSION, ctrl) { }
+            public Check(Instrument instrument) : base(Properties.Resources.ACTION_LABEL_VERIFY_CURRENT_VERSION, instrument) { }
 
             public override void Run()
             {
@@ -108,7 +108,7 @@ namespace MELTETIX.FirmwareUpdater
         private class Setup : Action
         {
             Util.IDN m_IDN = new Util.IDN();
-            public Setup(Instrument ctrl) : base(Properties.Resources.ACTION_LABEL_SETUP_DEVICE, ctrl) { }
+            public Setup(Instrument instrument) : base(Properties.Resources.ACTION_LABEL_SETUP_DEVICE, instrument) { }
 
             public override void Entry(BackgroundWorker worker)
             {
@@ -133,7 +133,7 @@ namespace MELTETIX.FirmwareUpdater
         //**************************************************************************
         private class SendImage : Action
         {
-            public SendImage(Instrument ctrl) : base(Properties.Resources.ACTION_LABEL_SEND, ctrl) { }
+            public SendImage(Instrument instrument) : base(Properties.Resources.ACTION_LABEL_SEND, instrument) { }
 
             public override void Entry(BackgroundWorker worker)
             {
@@ -177,7 +177,7 @@ namespace MELTETIX.FirmwareUpdater
         //**************************************************************************
         private class Update : Action
         {
-            public Update(Instrument ctrl) : base(Properties.Resources.ACTION_LABEL_UPDATE, ctrl) { }
+            public Update(Instrument instrument) : base(Properties.Resources.ACTION_LABEL_UPDATE, instrument) { }
 
             public override void Entry(BackgroundWorker worker)
             {

@@ -34,8 +34,8 @@ namespace MELTETIX.FirmwareUpdater
 
             //###########################################################################
             #region - Constructor -
-            public Check(Instrument ctrl)
-                : base(Resources.ACTION_LABEL_VERIFY_CURRENT_VERSION, ctrl)
+            public Check(Instrument instrument)
+                : base(Resources.ACTION_LABEL_VERIFY_CURRENT_VERSION, instrument)
             { }
             #endregion
             //###########################################################################
@@ -83,8 +83,8 @@ namespace MELTETIX.FirmwareUpdater
 
             //###########################################################################
             #region - Constructor -
-            public Setup(Instrument ctrl)
-                : base(Resources.ACTION_LABEL_SETUP_DEVICE, ctrl)
+            public Setup(Instrument instrument)
+                : base(Resources.ACTION_LABEL_SETUP_DEVICE, instrument)
             { }
             #endregion
             //###########################################################################
@@ -127,8 +127,8 @@ namespace MELTETIX.FirmwareUpdater
 
             //###########################################################################
             #region - Constructor -
-            public SendImage(Instrument ctrl)
-                :base(Resources.ACTION_LABEL_SEND, ctrl)
+            public SendImage(Instrument instrument)
+                :base(Resources.ACTION_LABEL_SEND, instrument)
             { }
             #endregion
             //###########################################################################
@@ -200,8 +200,8 @@ namespace MELTETIX.FirmwareUpdater
 
             //###########################################################################
             #region - Constructor -
-            public Update(Instrument ctrl)
-                : base(Resources.ACTION_LABEL_UPDATE, ctrl)
+            public Update(Instrument instrument)
+                : base(Resources.ACTION_LABEL_UPDATE, instrument)
             { }
             #endregion
             //###########################################################################

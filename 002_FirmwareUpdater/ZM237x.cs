@@ -75,7 +75,7 @@ namespace MELTETIX.FirmwareUpdater
 		{
 			MELTETIX.Util.IDN m_IDN = new MELTETIX.Util.IDN();
 
-			public Check(Instrument ctrl) : base(MELTETIX.FirmwareUpdater.Properties.Resources.ACTION_LABEL_VERIFY_CURRENT_VERSION, ctrl) { }
+			public Check(Instrument instrument) : base(MELTETIX.FirmwareUpdater.Properties.Resources.ACTION_LABEL_VERIFY_CURRENT_VERSION, instrument) { }
 
 			public override void Run()
 			{
@@ -96,7 +96,7 @@ namespace MELTETIX.FirmwareUpdater
 
 		class SendImage : Action
 		{
-			public SendImage(Instrument ctrl) : base(MELTETIX.FirmwareUpdater.Properties.Resources.ACTION_LABEL_SEND, ctrl) { }
+			public SendImage(Instrument instrument) : base(MELTETIX.FirmwareUpdater.Properties.Resources.ACTION_LABEL_SEND, instrument) { }
 
 			public override void Entry(BackgroundWorker worker)
 			{
@@ -141,7 +141,7 @@ namespace MELTETIX.FirmwareUpdater
 
 		class Update : Action
 		{
-			public Update(Instrument ctrl) : base(MELTETIX.FirmwareUpdater.Properties.Resources.ACTION_LABEL_UPDATE, ctrl) { }
+			public Update(Instrument instrument) : base(MELTETIX.FirmwareUpdater.Properties.Resources.ACTION_LABEL_UPDATE, instrument) { }
 
 			public override void Entry(BackgroundWorker worker)
 			{
