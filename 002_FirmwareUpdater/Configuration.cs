@@ -55,7 +55,7 @@ namespace MELTETIX.FirmwareUpdater
 					else if (OdmProduct.isOdmProduct(d.VenderID, d.ProductID))
 					{
 						XmlNode en = m_Context.SelectSingleNode(string.Format("//Manufacturer[@VenderID='{0}']", d.VenderID));
-						l.Add(CreateInstance(d, en.SelectSingleNode(string.Format("//Instrument[@ProductID='{0}' and @Enabled='True']", d.ProductID))));
+						l.Add(CreateInstance(d, en.SelectSingleNode(string.Format("Instrument[@ProductID='{0}' and @Enabled='True']", d.ProductID))));
 					}
 				}
 				catch (Exception)

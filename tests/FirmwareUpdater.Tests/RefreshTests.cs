@@ -19,7 +19,11 @@ public class RefreshTests
 			"0D4A 0030 F1 WF1947 1.10 NF Corporation",      // disabled in the configuration
 			"04B4 0010 G1 XY100 1.00 Another Maker",        // another vendor
 		};
-		using (Bench bench = new Bench(devices, doc => doc.SelectSingleNode("//Instrument[@Name='WF1947']").Attributes["Enabled"].Value = "False"))
+		using (Bench bench = new Bench(devices, doc =>
+		{
+			doc.SelectSingleNode("//Instrument[@Name='WF1947']").Attributes["Enabled"].Value = "False";
+			doc.SelectSingleNode("//Instrument[@Name='WF1968']").Attributes["ProductID"].Value = "0x0103"; // WF4917's ODM product ID too
+		}))
 		{
 			bench.Start();
 			Assert.Equal(new[] { "ZM/ZM2371 - A1", "FG/WF1973 - B1", "FG/WF1974 - B2", "FG/WF4917 - C1", "EC/EC1000SA - D1" }, bench.Tree());
