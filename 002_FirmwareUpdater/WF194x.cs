@@ -238,6 +238,10 @@ namespace MELTETIX.FirmwareUpdater
                         m_Result = FirmwareUpdater.Properties.Resources.MSG_UPDATE_WRITE_ERR;
                         return;
                     }
+                    else
+                    {
+                        m_Result = FirmwareUpdater.Properties.Resources.MSG_UNKNOWN_ERR;
+                    }
                 }
                 else
                 {

@@ -253,6 +253,8 @@ namespace MELTETIX.FirmwareUpdater
                         m_Result = Resources.MSG_UPDATE_CHECKSUM_ERR;
                     else if ((res & (int)OPER.FLASH_ERROR) == (int)OPER.FLASH_ERROR)
                         m_Result = Resources.MSG_UPDATE_WRITE_ERR;
+                    else
+                        m_Result = Resources.MSG_UNKNOWN_ERR;
 
                     return;
                 }
