@@ -531,3 +531,12 @@ int SetupDiGetDeviceInterfaceDetail(intptr_t set, SP_DEVICE_INTERFACE_DATA *data
   pthread_mutex_unlock(&lock);
   return ok;
 }
+
+int SetupDiDestroyDeviceInfoList(intptr_t set)
+{
+  pthread_mutex_lock(&lock);
+  struct handle *s = get(set, DEVINFO);
+  if (s) { free(s->list); s->kind = FREE; } else errno = ERROR_INVALID_HANDLE;
+  pthread_mutex_unlock(&lock);
+  return s != NULL;
+}

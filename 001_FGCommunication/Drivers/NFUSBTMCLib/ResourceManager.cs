@@ -63,6 +63,7 @@ namespace MELTETIX.Drivers.NFUSBTMCLib
         }
         i++;
       } while (!quit);
+      Win32.SetupDiDestroyDeviceInfoList(hDevInfos);
 
       return devices.ToArray();
     }
