@@ -31,7 +31,7 @@ namespace MELTETIX.FirmwareUpdater
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message);
+                MessageBox.Show(ex.Message);
             }
 		}
 	} //! class Program
