@@ -356,13 +356,15 @@ namespace MELTETIX.FirmwareUpdater
 
             if (m_RomImageFile == "")
             {
-                OpenFileDialog open = new OpenFileDialog();
-                open.Filter = "*.rom|*.rom";
+                using (OpenFileDialog open = new OpenFileDialog())
+                {
+                    open.Filter = "*.rom|*.rom";
 
-                if (open.ShowDialog() != DialogResult.OK)
-                    return false;
+                    if (open.ShowDialog() != DialogResult.OK)
+                        return false;
 
-                m_RomImageFile = open.FileName;
+                    m_RomImageFile = open.FileName;
+                }
             }
 
             return true;

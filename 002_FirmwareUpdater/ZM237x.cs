@@ -50,10 +50,12 @@ namespace MELTETIX.FirmwareUpdater
 			m_RomImageFile = base.GetROMFileName();
 			if (m_RomImageFile == "")
 			{
-				OpenFileDialog dlg = new OpenFileDialog();
-				dlg.Filter = "*.rom|*.rom";
-				if (dlg.ShowDialog() != DialogResult.OK) { return false; }
-				m_RomImageFile = dlg.FileName;
+				using (OpenFileDialog dlg = new OpenFileDialog())
+				{
+					dlg.Filter = "*.rom|*.rom";
+					if (dlg.ShowDialog() != DialogResult.OK) { return false; }
+					m_RomImageFile = dlg.FileName;
+				}
 			}
 			return true;
 		}
